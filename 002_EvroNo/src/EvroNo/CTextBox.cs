@@ -104,6 +104,9 @@ namespace EvroNo
         // draws the watermark text 
         void waterMarkContainer_Paint(object sender, PaintEventArgs e)
         {
+            // The panel that raised the paint: a paint can still arrive after RemoveWaterMark has
+            // cleared the field.
+            Panel waterMarkContainer = (Panel)sender;
             // Set the size of the watermark to the control we have inherited to
             waterMarkContainer.Location = new Point(2, 0);
             // Size is reapplied on every paint so the panel follows the TextBox when it is

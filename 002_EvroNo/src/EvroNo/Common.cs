@@ -27,6 +27,7 @@ namespace EvroNo
         public Common()
         {
             System.Net.ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12;
+            url = Environment.GetEnvironmentVariable("PRIVOLIO_API_URL") ?? url;
         }
 
         private CancellationTokenSource cancelationToken;
@@ -52,10 +53,10 @@ namespace EvroNo
         {
             if (link == null)
             {
-                Process.Start(urlPrivoLio);
+                OpenInBrowser(urlPrivoLio);
                 return;
             }
-            Process.Start(link);
+            OpenInBrowser(link);
         }
 
         public void SignOut()
@@ -200,12 +201,13 @@ namespace EvroNo
 
         public async Task<string> UploadFiles(IEnumerable<string> selectedItemPaths, int folderId = 0)
         {
-            SettingsManager manager = new SettingsManager();
-            AppSettings settings = manager.UserSettings;
             if (!await CanUploadFiles(selectedItemPaths))
             {
                 return null;
             }
+            // Read after CanUploadFiles, which may have renewed the token.
+            SettingsManager manager = new SettingsManager();
+            AppSettings settings = manager.UserSettings;
             string path = "";
             // temperory show only first selected to be uploaded.
             foreach (string spath in selectedItemPaths)
@@ -274,7 +276,21 @@ namespace EvroNo
 
         public void OpenUploadedFile(String fileId)
         {
-            Process.Start("https://app.docsign.example/webapp/document/" + fileId);
+            OpenInBrowser("https://app.docsign.example/webapp/document/" + fileId);
+        }
+
+        /// <summary>
+        /// Opens an address in the default browser. Mono's shell execute finds xdg-open but never
+        /// starts it, so off Windows xdg-open is started directly.
+        /// </summary>
+        private void OpenInBrowser(string address)
+        {
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                Process.Start("xdg-open", "\"" + address + "\"");
+                return;
+            }
+            Process.Start(address);
         }
 
         private DateTime FromUnixTime(long unixTime)

@@ -75,7 +75,7 @@ namespace EvroNo
             try
             {
                 var mid = await model.Upload(e);
-                // A null result is reported to the view with the error flag set and no folder id.
+                // A null result is reported to the view with the error flag set and no document id.
                 if (mid == null)
                 {
                     //Unable to upload file, please try again.
@@ -84,7 +84,7 @@ namespace EvroNo
                 else
                 {
                     //Document successfully uploaded to PrivoLio.
-                    view.updateComplete("Document successfully uploaded to PrivoLio.", e.Id.ToString(), false);
+                    view.updateComplete("Document successfully uploaded to PrivoLio.", mid, false);
                     MessageBox.Show("Document successfully uploaded to PrivoLio.");
                 }
             }
