@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Newtonsoft.Json;
@@ -44,6 +45,9 @@ namespace Privolio.Services
             notificationCenterManager.AddObserver(OnNotification, NotificationCenterEvents.UserNotificationSettingChanged);
         }
 
+        // Synchronized: the watcher's events come on several pool threads at once, and the guard
+        // below must see one Start finish before the next checks it.
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void Start(AppSettings settings)
         {
             // An empty token means no signed-in user, so nothing is started.
@@ -67,6 +71,7 @@ namespace Privolio.Services
             isStarted = true;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void Stop()
         {
             socketController?.Stop();
