@@ -36,6 +36,7 @@ namespace Privolio.Services
         private readonly string m_userId;
         private readonly SynchronizationContext m_context = UiContext;
         private CancellationTokenSource m_stop;
+        private ClientWebSocket m_socket;
 
         /// <summary>
         /// Gets and sets the context of the program's windows, which messages are raised on; a
@@ -61,6 +62,8 @@ namespace Privolio.Services
         public void Stop()
         {
             m_stop?.Cancel();
+            // Under Mono a cancelled receive leaves the connection open, so it is closed here.
+            m_socket?.Abort();
         }
 
         private async Task Listen(CancellationToken stop)
@@ -72,6 +75,7 @@ namespace Privolio.Services
                 {
                     using (var socket = new ClientWebSocket())
                     {
+                        m_socket = socket;
                         await socket.ConnectAsync(address, stop);
                         await Receive(socket, stop);
                     }

@@ -75,10 +75,21 @@ namespace SharedSettings
             document.Save(Path.Combine(m_dataFilePath, m_fileName));
         }
 
+        /// <summary>
+        /// Reads the file as it is, or null when there is none; the other part may be writing it
+        /// meanwhile, so a writer is let in.
+        /// </summary>
         private XDocument ReadDocument()
         {
             string path = Path.Combine(m_dataFilePath, m_fileName);
-            return File.Exists(path) ? XDocument.Load(path) : null;
+            if (!File.Exists(path))
+            {
+                return null;
+            }
+            using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            {
+                return XDocument.Load(stream);
+            }
         }
     }
 }
