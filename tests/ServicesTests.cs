@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
@@ -72,6 +73,20 @@ namespace PrivoLio.Tests
         }
 
         /// <summary>
+        /// Stops a manager for good, as the program's exit does: a settings-file event that comes
+        /// late would start it again, so it is left marked started (under the lock that Start and
+        /// Stop take) and ignores one.
+        /// </summary>
+        private static void Exit(UserNotificationManager manager)
+        {
+            lock (manager)
+            {
+                manager.Stop();
+                typeof(UserNotificationManager).GetField("isStarted", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(manager, true);
+            }
+        }
+
+        /// <summary>
         /// Sends a message to the user's sockets until as many as wanted get it.
         /// </summary>
         private async Task SendUntil(string userId, string message, Func<int, bool> delivered)
@@ -83,7 +98,7 @@ namespace PrivoLio.Tests
                 if (delivered((int)answer.delivered))
                     return;
                 if (DateTime.UtcNow > end)
-                    throw new TimeoutException("the socket did not come to be as wanted");
+                    throw new TimeoutException("the user's sockets stayed at " + answer.delivered);
             }
         }
 
@@ -108,7 +123,7 @@ namespace PrivoLio.Tests
                 }
                 finally
                 {
-                    manager.Stop();
+                    Exit(manager);
                 }
             });
         }
@@ -137,7 +152,7 @@ namespace PrivoLio.Tests
                 }
                 finally
                 {
-                    manager.Stop();
+                    Exit(manager);
                 }
             });
         }
@@ -159,7 +174,7 @@ namespace PrivoLio.Tests
                 }
                 finally
                 {
-                    manager.Stop();
+                    Exit(manager);
                 }
             });
         }
@@ -173,7 +188,7 @@ namespace PrivoLio.Tests
                 manager.Start(SignIn());
                 await SendUntil("1001", INFO, n => n == 1);
 
-                manager.Stop();
+                Exit(manager);
 
                 await SendUntil("1001", INFO, n => n == 0);
             });

@@ -62,8 +62,13 @@ namespace Privolio.Services
         public void Stop()
         {
             m_stop?.Cancel();
-            // Under Mono a cancelled receive leaves the connection open, so it is closed here.
-            m_socket?.Abort();
+            // The close handshake ends the connection at both ends, and with it the receive; under
+            // Mono a cancelled or aborted receive can leave the connection open.
+            ClientWebSocket socket = m_socket;
+            if (socket != null && socket.State == WebSocketState.Open)
+            {
+                socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "Stopped", CancellationToken.None);
+            }
         }
 
         private async Task Listen(CancellationToken stop)
@@ -77,7 +82,12 @@ namespace Privolio.Services
                     {
                         m_socket = socket;
                         await socket.ConnectAsync(address, stop);
-                        await Receive(socket, stop);
+                        stop.ThrowIfCancellationRequested();
+                        await Receive(socket);
+                    }
+                    if (stop.IsCancellationRequested)
+                    {
+                        return;
                     }
                     Logger.Logger.Log(DateTime.Now + " Socket connection to " + address + " closed by the server.");
                 }
@@ -100,13 +110,13 @@ namespace Privolio.Services
             }
         }
 
-        private async Task Receive(ClientWebSocket socket, CancellationToken stop)
+        private async Task Receive(ClientWebSocket socket)
         {
             var buffer = new byte[4096];
             var message = new MemoryStream();
             while (true)
             {
-                WebSocketReceiveResult result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), stop);
+                WebSocketReceiveResult result = await socket.ReceiveAsync(new ArraySegment<byte>(buffer), CancellationToken.None);
                 if (result.MessageType == WebSocketMessageType.Close)
                 {
                     return;
