@@ -62,8 +62,7 @@ namespace Privolio.Services
         public void Stop()
         {
             m_stop?.Cancel();
-            // The close handshake ends the connection at both ends, and with it the receive; under
-            // Mono a cancelled or aborted receive can leave the connection open.
+            // The close handshake ends the connection at both ends, and with it the receive.
             ClientWebSocket socket = m_socket;
             if (socket != null && socket.State == WebSocketState.Open)
             {
@@ -81,7 +80,10 @@ namespace Privolio.Services
                     using (var socket = new ClientWebSocket())
                     {
                         m_socket = socket;
-                        await socket.ConnectAsync(address, stop);
+                        // Not cancelled by Stop: under Mono that aborts the socket later without
+                        // closing its connection. Stop ends a connected socket with the close
+                        // handshake instead.
+                        await socket.ConnectAsync(address, CancellationToken.None);
                         stop.ThrowIfCancellationRequested();
                         await Receive(socket);
                     }
