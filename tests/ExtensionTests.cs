@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -54,6 +55,7 @@ namespace PrivoLio.Tests
         {
             ContextMenuStrip menu = new PritaZaExtension().QueryContextMenu(new[] { "/docs/Contract.JPEG" });
             Assert.Equal("Upload to PrivoLio", menu.Items.Cast<ToolStripItem>().Single().Text);
+            Assert.False(menu.IsDisposed);
 
             Assert.Null(new PritaZaExtension().QueryContextMenu(new[] { "/docs/notes.txt" }));
             Assert.Null(new PritaZaExtension().QueryContextMenu(new[] { "/docs/README" }));
@@ -234,6 +236,24 @@ namespace PrivoLio.Tests
                 Assert.Equal(new[] { "The file you are trying to upload is being used by another process. Please close any application that are using this file." }, messages);
             }
             Assert.Null(m_server.UploadOf(file));
+
+            // A read-only file is not in use. Root may write it anyway; the immutable flag keeps
+            // even root to reading it.
+            string readOnly = MakeFile(1000);
+            File.SetAttributes(readOnly, FileAttributes.ReadOnly);
+            Process.Start("chattr", "+i \"" + readOnly + "\"").WaitForExit();
+            try
+            {
+                Assert.Equal(new[] { UPLOADED }, Ui.Run(async () =>
+                {
+                    new PritaZaExtension().UploadFile(new[] { readOnly });
+                    await Ui.Until(() => Ui.Messages.Count > 0);
+                }));
+            }
+            finally
+            {
+                Process.Start("chattr", "-i \"" + readOnly + "\"").WaitForExit();
+            }
         }
 
         [Fact]
@@ -269,6 +289,14 @@ namespace PrivoLio.Tests
         public async Task FolderStructureFailsAsRejectedCredentialsOrAsNoConnection()
         {
             await Assert.ThrowsAsync<InvalidCredentialnsException>(() => new FolderService(new SettingsManager().UserSettings).GetFolderStructure());
+            // In the window, with no folders saved, the loading indicator stops.
+            Ui.Run(async () =>
+            {
+                var view = new Uploading();
+                new UploadPresenter(new UploadModel(new SettingsManager().UserSettings, MakeFile(10)), view).Run();
+                Assert.True(Ui.Control<LoadingCircle>(view).Visible);
+                await Ui.Until(() => !Ui.Control<LoadingCircle>(view).Visible);
+            });
 
             ServerFixture.UseApi("http://127.0.0.1:1/api_v3/");
             try

@@ -13,7 +13,7 @@ namespace DeviceInfo
             string ProcessorId = "";
             foreach (ManagementObject mo in mbsList)
             {
-                ProcessorId = mo["ProcessorId"].ToString();
+                ProcessorId = mo["ProcessorId"]?.ToString() ?? "";
                 break; 
             }
             return ProcessorId;

@@ -303,7 +303,7 @@ namespace EvroNo
         {
             try
             {
-                using (Stream stream = new FileStream(filePath, FileMode.Open))
+                using (Stream stream = new FileStream(filePath, FileMode.Open, FileAccess.Read))
                 {
                     stream.Close();
                 }
@@ -319,7 +319,7 @@ namespace EvroNo
         private StreamContent CreateFileContent(string path, string contentType)
         {
             string fileName = System.IO.Path.GetFileName(path);
-            StreamContent fileContent = new StreamContent(new FileStream(path, FileMode.Open));
+            StreamContent fileContent = new StreamContent(new FileStream(path, FileMode.Open, FileAccess.Read));
             fileContent.Headers.ContentDisposition = new ContentDispositionHeaderValue("form-data") 
                                                                {
                                                                   Name = "pdf",

@@ -57,14 +57,15 @@ namespace EvroNo
         }
 
         /// <summary>
-        /// Shared across instances, so every BuildMenu call works on this one static strip.
+        /// Shared across instances; every BuildMenu call replaces it with a new strip.
         /// </summary>
         private static ContextMenuStrip menu = new ContextMenuStrip();
 
         public void BuildMenu()
         {
-            // The strip is disposed before items are added to it again.
+            // The last strip is disposed with its items, and the item goes on a new one.
             menu.Dispose();
+            menu = new ContextMenuStrip();
 
             var item = new ToolStripMenuItem();
             item.Text = "Upload to PrivoLio";

@@ -136,7 +136,8 @@ namespace EvroNo
                 // here "try" is needed for the rare case when the user does not connect after the notification.
                 try
                 {
-                    // Failures other than a lost connection are swallowed, leaving the view open.
+                    // Failures other than a lost connection leave the view open, with the loading
+                    // indicator stopped.
                     await model.LoadFolders();
                 }
                 catch (NoInternetConnectionException)
@@ -146,6 +147,7 @@ namespace EvroNo
                 }
                 catch
                 {
+                    view.LoadingIndicator(false);
                 }
             }
             else
