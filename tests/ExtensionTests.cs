@@ -335,7 +335,7 @@ namespace PrivoLio.Tests
 
                 box.Text = "a";
                 Assert.Empty(box.Controls);
-                // A paint of the removed watermark can still come.
+                // The removed watermark is disposed; a refresh of it paints nothing.
                 watermark.Refresh();
                 box.Text = "";
                 Assert.Single(box.Controls.OfType<Panel>());

@@ -102,7 +102,10 @@ namespace Privolio.Services
 
             await Task.Delay(5000);
 
+            // Disposing the tray icon leaves the extracted icon to be freed here.
+            var icon = ni.Icon;
             ni.Dispose();
+            icon.Dispose();
         }
 
         private void Watcher_Changed(object sender, FileSystemEventArgs e)

@@ -65,6 +65,7 @@ namespace EvroNo
                 // Nulling the field lets DrawWaterMark build a fresh panel the next time the box
                 // is empty.
                 this.Controls.Remove(waterMarkContainer);
+                waterMarkContainer.Dispose();
                 waterMarkContainer = null;
             }
         }
@@ -104,8 +105,7 @@ namespace EvroNo
         // draws the watermark text 
         void waterMarkContainer_Paint(object sender, PaintEventArgs e)
         {
-            // The panel that raised the paint: a paint can still arrive after RemoveWaterMark has
-            // cleared the field.
+            // The panel that raised the paint, not the field, which RemoveWaterMark clears.
             Panel waterMarkContainer = (Panel)sender;
             // Set the size of the watermark to the control we have inherited to
             waterMarkContainer.Location = new Point(2, 0);
@@ -119,6 +119,7 @@ namespace EvroNo
 
             // Change the color of watermark depending on focus
             // Use the respective colors that we might have adjusted
+            waterMarkBrush.Dispose();
             if (this.ContainsFocus)
                 waterMarkBrush = new SolidBrush(_waterMarkActiveColor);
             else
@@ -132,6 +133,7 @@ namespace EvroNo
         private void ThisHasFocus(object sender, EventArgs e)
         {
             // Change the watermark's string to the active color
+            waterMarkBrush.Dispose();
             waterMarkBrush = new SolidBrush(_waterMarkActiveColor);
 
             // Only redraw if there is no text

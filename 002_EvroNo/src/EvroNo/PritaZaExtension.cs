@@ -121,7 +121,7 @@ namespace EvroNo
                 if (!model.CanUploadImmediately)
                     return;
 
-                common.UploadProgress += (uploadProgress, timeLeft) =>
+                common.UploadProgress = (uploadProgress, timeLeft) =>
                 {
                     uploading.SetUploadProgress(uploadProgress, timeLeft);
                 };
@@ -166,6 +166,7 @@ namespace EvroNo
             {
                 if (uploading != null)
                 {
+                    MessageBox.Show("Unable to upload file, please try again.");
                     uploading.Close();
                 }
             }

@@ -13,9 +13,9 @@ namespace EvroNo
         }
         public RemoteFolder(string presentation)
         {
-            // All braces are stripped, including any inside the name; splitting at the first comma
-            // only keeps commas in the name.
-            string[] parts = presentation.Replace("{","").Replace("}","").Split(new char[] { ',' }, 2);
+            // Only the enclosing braces are stripped, so braces in the name stay; splitting at the
+            // first comma only keeps commas in the name.
+            string[] parts = presentation.Substring(1, presentation.Length - 2).Split(new char[] { ',' }, 2);
             Id = Int32.Parse(parts[0]);
             Name = parts[1];
         }

@@ -99,7 +99,7 @@ namespace EvroNo
             // Any exception thrown here ends the upload before UploadFiles runs.
             await common.CanUploadFiles(path);
 
-            common.UploadProgress += (int val, TimeSpan timeLeft) =>
+            common.UploadProgress = (int val, TimeSpan timeLeft) =>
             {
                 UploadProgress?.Invoke(val, timeLeft);
             };

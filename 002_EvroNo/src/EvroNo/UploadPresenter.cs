@@ -68,7 +68,7 @@ namespace EvroNo
 
         /// <summary>
         /// Nothing awaits this async void handler, so failures are handled here. A cancelled upload
-        /// is ignored, and unlisted errors close the view without a message.
+        /// is ignored, and unlisted errors close the view after a message.
         /// </summary>
         private async void View_UploadingRequested(object sender, RemoteFolder e)
         {
@@ -106,7 +106,10 @@ namespace EvroNo
             catch (Exception)
             {
                 if(view != null)
+                {
+                    MessageBox.Show("Unable to upload file, please try again.");
                     view.Close();
+                }
             }
         }
 
