@@ -282,13 +282,13 @@ namespace PrivoLio.Tests
             AppSettings settings = new SettingsManager().UserSettings;
             Assert.Equal("", settings.AccessToken + settings.Password);
             Assert.Equal(0, settings.Expires);
-            await Assert.ThrowsAsync<UnauthrizedException>(() => new Common().CanUploadFiles(new[] { MakeFile(10) }));
+            await Assert.ThrowsAsync<UnauthorizedException>(() => new Common().CanUploadFiles(new[] { MakeFile(10) }));
         }
 
         [Fact]
         public async Task FolderStructureFailsAsRejectedCredentialsOrAsNoConnection()
         {
-            await Assert.ThrowsAsync<InvalidCredentialnsException>(() => new FolderService(new SettingsManager().UserSettings).GetFolderStructure());
+            await Assert.ThrowsAsync<InvalidCredentialsException>(() => new FolderService(new SettingsManager().UserSettings).GetFolderStructure());
             // In the window, with no folders saved, the loading indicator stops.
             Ui.Run(async () =>
             {

@@ -30,7 +30,7 @@ namespace EvroNo
             url = Environment.GetEnvironmentVariable("PRIVOLIO_API_URL") ?? url;
         }
 
-        private CancellationTokenSource cancelationToken;
+        private CancellationTokenSource cancellationTokenSource;
 
         public Action<int, TimeSpan> UploadProgress { get; set; }
 
@@ -98,11 +98,11 @@ namespace EvroNo
                     settings.Save();
                     return true;
                 }
-                throw new InvalidCredentialnsException();
+                throw new InvalidCredentialsException();
             }
-            catch (InvalidCredentialnsException)
+            catch (InvalidCredentialsException)
             {
-                throw new InvalidCredentialnsException();
+                throw new InvalidCredentialsException();
             }
             catch (Exception ex)
             {
@@ -152,7 +152,7 @@ namespace EvroNo
             bool loggedIn = await UserSignedIn();
             if (!loggedIn)
             {
-                throw new UnauthrizedException();
+                throw new UnauthorizedException();
             }
             foreach (string path in selectedItemPaths)
             {
@@ -189,7 +189,7 @@ namespace EvroNo
                 }
                 return null;
             }
-            catch (InvalidCredentialnsException)
+            catch (InvalidCredentialsException)
             {
                 return null;
             }
@@ -230,7 +230,7 @@ namespace EvroNo
             formData.Add(new StringContent("true"), "forceFolder");
             formData.Add(CreateFileContent(path, "application/pdf"));
 
-            cancelationToken = new CancellationTokenSource();
+            cancellationTokenSource = new CancellationTokenSource();
 
             try
             {
@@ -243,7 +243,7 @@ namespace EvroNo
                         UploadProgress.Invoke((int)Math.Round(percentage), timeLeft);
                 });
 
-                HttpResponseMessage response = await httpClient.PostAsync(url + "upload/multipart", progressContent, cancelationToken.Token);
+                HttpResponseMessage response = await httpClient.PostAsync(url + "upload/multipart", progressContent, cancellationTokenSource.Token);
                 string data = await response.Content.ReadAsStringAsync();
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
@@ -263,15 +263,15 @@ namespace EvroNo
             }
             finally
             {
-                cancelationToken = null;
+                cancellationTokenSource = null;
             }
         }
 
         public void CancelFileUploading()
         {
-            if (cancelationToken == null)
+            if (cancellationTokenSource == null)
                 return;
-            cancelationToken.Cancel();
+            cancellationTokenSource.Cancel();
         }
 
         public void OpenUploadedFile(String fileId)

@@ -54,14 +54,14 @@ namespace EvroNo
                 {
                     // Any status other than 200 is treated as rejected credentials, even for
                     // server errors.
-                    throw new InvalidCredentialnsException();
+                    throw new InvalidCredentialsException();
                 }
             }
-            catch (InvalidCredentialnsException e)
+            catch (InvalidCredentialsException e)
             {
                 // Rethrown separately so the catch-all below does not turn a credential failure
                 // into a connection error.
-                throw new InvalidCredentialnsException();
+                throw new InvalidCredentialsException();
             }
             catch
             {
@@ -271,13 +271,13 @@ namespace EvroNo
 
         }
     }
-    class InvalidCredentialnsException : Exception
+    class InvalidCredentialsException : Exception
     {
-        public InvalidCredentialnsException()
+        public InvalidCredentialsException()
         {
         }
 
-        public InvalidCredentialnsException(string filename)
+        public InvalidCredentialsException(string filename)
             : base(String.Format("File {0} is locked", filename))
         {
 
@@ -307,13 +307,13 @@ namespace EvroNo
 
         }
     }
-    class UnauthrizedException : Exception
+    class UnauthorizedException : Exception
     {
-        public UnauthrizedException()
+        public UnauthorizedException()
         {
         }
 
-        public UnauthrizedException(string text)
+        public UnauthorizedException(string text)
             : base(text)
         {
 

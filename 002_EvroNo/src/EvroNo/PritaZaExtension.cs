@@ -137,12 +137,12 @@ namespace EvroNo
                 else
                     uploading.updateComplete("Unable to upload file, please try again.", null, true);
             }
-            catch (UnauthrizedException ex)
+            catch (UnauthorizedException ex)
             {
                 // On an unauthorized response, a silent sign-in dialog is shown and the whole
                 // upload is retried after sign-in.
                 Login login = new Login();
-                login.SingedIn += () => DelayedUpload(SelectedPaths);
+                login.SignedIn += () => DelayedUpload(SelectedPaths);
                 login.IsSilent = true;
                 login.ShowDialog();
             }
