@@ -126,9 +126,9 @@ namespace Privolio.Services
 
             var type = e.Obj["type"];
             // Only messages whose type is ALERT and which carry a message value are shown.
-            var typeValidator = (type.Value != null) && (type.Value == "ALERT");
+            var isAlert = (type.Value != null) && (type.Value == "ALERT");
 
-            if (typeValidator && (e.Obj["message"].Value != null)) Notify(e.Obj["message"].Value);
+            if (isAlert && (e.Obj["message"].Value != null)) Notify(e.Obj["message"].Value);
 
         }
 

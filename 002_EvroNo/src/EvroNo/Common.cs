@@ -87,11 +87,11 @@ namespace EvroNo
                 string data = await response.Content.ReadAsStringAsync();
                 if (response.StatusCode == HttpStatusCode.OK)
                 {
-                    dynamic comments = JsonConvert.DeserializeObject(data);
+                    dynamic json = JsonConvert.DeserializeObject(data);
                     settings.Email = email;
                     settings.Password = StringCipher.Encrypt(password, encryptionPassword);
-                    settings.AccessToken = comments["token"].Value;
-                    settings.UserId = Convert.ToInt32(comments["userId"].Value).ToString();
+                    settings.AccessToken = json["token"].Value;
+                    settings.UserId = Convert.ToInt32(json["userId"].Value).ToString();
                     int currentDate = GetCurrentEpochTime();
                     currentDate += 86400;
                     settings.Expires = currentDate;

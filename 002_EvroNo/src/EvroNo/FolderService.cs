@@ -31,12 +31,12 @@ namespace EvroNo
 
             try
             {
-                var req = await client.PostAsync(url + "folders/getStructure", null);
-                var resp = await req.Content.ReadAsStringAsync();
+                var response = await client.PostAsync(url + "folders/getStructure", null);
+                var data = await response.Content.ReadAsStringAsync();
                 var structure = new List<RemoteFolder>();
-                if (req.StatusCode == HttpStatusCode.OK)
+                if (response.StatusCode == HttpStatusCode.OK)
                 {
-                    dynamic jsonResponse = JsonConvert.DeserializeObject<object>(resp);
+                    dynamic jsonResponse = JsonConvert.DeserializeObject<object>(data);
 
                     // Only the direct subfolders of myBox are read; deeper levels are not added to
                     // the list.

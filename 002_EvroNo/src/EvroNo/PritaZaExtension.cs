@@ -34,9 +34,9 @@ namespace EvroNo
                 i++;
                 // Lower-cased so ".PDF" and ".pdf" match alike; a path with no extension gives an
                 // empty string and hides the menu.
-                string path = Path.GetExtension(SelectedPath).ToLower();
-                if (path == ".doc" || path == ".docx" || path == ".png" || path == ".pdf"
-                    || path == ".rtf" || path == ".jpg" || path == ".jpeg")
+                string extension = Path.GetExtension(SelectedPath).ToLower();
+                if (extension == ".doc" || extension == ".docx" || extension == ".png" || extension == ".pdf"
+                    || extension == ".rtf" || extension == ".jpg" || extension == ".jpeg")
                 {
                     if (i == 1)
                     {

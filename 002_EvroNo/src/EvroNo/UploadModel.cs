@@ -94,10 +94,10 @@ namespace EvroNo
 
         public async Task<string> Upload(RemoteFolder folder)
         {
-            string[] path = new string[] { m_selectedPath };
+            string[] paths = new string[] { m_selectedPath };
 
             // Any exception thrown here ends the upload before UploadFiles runs.
-            await common.CanUploadFiles(path);
+            await common.CanUploadFiles(paths);
 
             common.UploadProgress = (int val, TimeSpan timeLeft) =>
             {
@@ -105,7 +105,7 @@ namespace EvroNo
             };
 
             // The presenter treats a null result as a failed upload.
-            return await common.UploadFiles(path, folder.Id);
+            return await common.UploadFiles(paths, folder.Id);
         }
     }
 }

@@ -74,9 +74,9 @@ namespace EvroNo
         {
             try
             {
-                var mid = await model.Upload(e);
+                var fileId = await model.Upload(e);
                 // A null result is reported to the view with the error flag set and no document id.
-                if (mid == null)
+                if (fileId == null)
                 {
                     //Unable to upload file, please try again.
                     view.updateComplete("Unable to upload file, please try again.", null, true);
@@ -84,7 +84,7 @@ namespace EvroNo
                 else
                 {
                     //Document successfully uploaded to PrivoLio.
-                    view.updateComplete("Document successfully uploaded to PrivoLio.", mid, false);
+                    view.updateComplete("Document successfully uploaded to PrivoLio.", fileId, false);
                     MessageBox.Show("Document successfully uploaded to PrivoLio.");
                 }
             }
