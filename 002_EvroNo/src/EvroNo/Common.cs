@@ -92,9 +92,7 @@ namespace EvroNo
                     settings.Password = StringCipher.Encrypt(password, encryptionPassword);
                     settings.AccessToken = json["token"].Value;
                     settings.UserId = Convert.ToInt32(json["userId"].Value).ToString();
-                    int currentDate = GetCurrentEpochTime();
-                    currentDate += 86400;
-                    settings.Expires = currentDate;
+                    settings.Expires = GetCurrentEpochTime() + 86400;
                     settings.Save();
                     return true;
                 }
@@ -126,8 +124,7 @@ namespace EvroNo
                 {
                     if (settings.Email.Length > 0 && settings.Password.Length > 0)
                     {
-                        bool result = await GetAuthToken(settings.Email, StringCipher.Decrypt(settings.Password, encryptionPassword));
-                        if (result)
+                        if (await GetAuthToken(settings.Email, StringCipher.Decrypt(settings.Password, encryptionPassword)))
                         {
                             SignedIn = true;
                         }
@@ -138,8 +135,7 @@ namespace EvroNo
             {
                 if (settings.Email.Length > 0 && settings.Password.Length > 0)
                 {
-                    bool result = await GetAuthToken(settings.Email, StringCipher.Decrypt(settings.Password, encryptionPassword));
-                    if (result)
+                    if (await GetAuthToken(settings.Email, StringCipher.Decrypt(settings.Password, encryptionPassword)))
                     {
                         SignedIn = true;
                     }
@@ -156,8 +152,7 @@ namespace EvroNo
             }
             foreach (string path in selectedItemPaths)
             {
-                bool result = IsFileLocked(path);
-                if (result)
+                if (IsFileLocked(path))
                 {
                     throw new LockedFilesException(path);
                 }

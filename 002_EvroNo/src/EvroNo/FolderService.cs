@@ -106,8 +106,7 @@ namespace EvroNo
                 var result = new List<RemoteFolder>();
                 foreach (var folder in serializedFolders)
                 {
-                    var deserialized = new RemoteFolder(folder);
-                    result.Add(deserialized);
+                    result.Add(new RemoteFolder(folder));
                 }
                 return result;
             }
@@ -126,8 +125,7 @@ namespace EvroNo
                 // Returns null both when nothing is stored and when the stored value cannot be
                 // parsed.
                 if (selectedFolder.Length == 0) return null;
-                var result = new RemoteFolder(selectedFolder);
-                return result;
+                return new RemoteFolder(selectedFolder);
             }
             catch
             {
@@ -221,7 +219,7 @@ namespace EvroNo
 
                         // An int running total wraps for uploads above about 2 GB, so progress
                         // values stop matching the bytes sent past that size.
-                        uploaded += (int)length;
+                        uploaded += length;
                         totalBytesTransferred = uploaded;
                         // Invoked before the chunk is written, so the reported count already
                         // includes bytes that are still being sent.
