@@ -32,10 +32,10 @@ namespace Privolio.Services
             this.notifyIcon = notifyIcon;
             isStarted = false;
 
-            var settings = new SettingsManager();
-            var appsettings = settings.UserSettings;
+            var manager = new SettingsManager();
+            var settings = manager.UserSettings;
 
-            string settingsFullPath = appsettings.StorageFullPath;
+            string settingsFullPath = settings.StorageFullPath;
             watcher = new FileSystemWatcher();
             watcher.Path = Path.GetDirectoryName(settingsFullPath);
             watcher.Filter = Path.GetFileName(settingsFullPath);
@@ -112,10 +112,10 @@ namespace Privolio.Services
         {
             try
             {
-                var settings = new SettingsManager();
-                var appsettings = settings.UserSettings;
+                var manager = new SettingsManager();
+                var settings = manager.UserSettings;
 
-                Start(appsettings);
+                Start(settings);
             }
             catch { }
         }
@@ -134,10 +134,10 @@ namespace Privolio.Services
 
         private void OnNotification(Notification p_notification)
         {
-            var settings = new SettingsManager();
-            var appsettings = settings.UserSettings;
+            var manager = new SettingsManager();
+            var settings = manager.UserSettings;
 
-            NotificationEnabled = appsettings.IsNotificationEnabled;
+            NotificationEnabled = settings.IsNotificationEnabled;
         }
     }
 }
